@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data;
+using System.IO;
+using System.Runtime.InteropServices;
+using LANNOLOR.MHydro.Data.WQ;
+using LANNOLOR.TimeSeries;
+using ThinkGeo.MapSuite.Core;
+
+namespace LANNOLOR.MHydro.Load.Engine
+{
+  public static class LoadFileServiceEx
+  {
+    /// <summary>
+    /// Maps catchment Guid to basin result file; SaveResultFile indexes it directly for every key
+    /// in LoadResultBufferBasinTS, so a missing entry throws KeyNotFoundException.
+    /// </summary>
+    private static Dictionary<Guid, string> _resultFileNames = new Dictionary<Guid, string>();
+    public static string WorkingDirectory { get; private set; }
+    public static string StatisticsResultFileName { get; private set; }
+
+    public static void CreateWorkingDirectory(this LoadEngine loadEngine)
+    {
+      // Prefers a folder beside the MHydro data file; if that path cannot be worked out or
+      // created, it falls back to the user's temp folder.
+      try
+      {
+        WorkingDirectory = Path.Combine(new FileInfo(LoadHelper.MhydroData.FileName).DirectoryName, "LoadCalculatorResults");
+        if (!Directory.Exists(WorkingDirectory))
+          Directory.CreateDirectory(WorkingDirectory);
+      }
+      catch
+      {
+        WorkingDirectory = Path.Combine(Path.GetTempPath(), "LoadCalculatorResults");
+        if (!Directory.Exists(WorkingDirectory))
+          Directory.CreateDirectory(WorkingDirectory);
+      }
+
+      string message = string.Format("working directory is {0}", WorkingDirectory);
+      loadEngine.SendMessage(message, EventArgs.Empty);
+    }
+
+    public static void SaveResultFile(this LoadEngine loadEngine)
+    {
+      if (LoadHelper.LoadData.LoadOutput.MapsAndStatistics)
+      {
+        if (loadEngine.StatisticsResultFileType == StatisticsResultFileType.Text)
+        {
+          // Writes semicolon-separated text and overwrites any existing file.
+          var writer = new StreamWriter(StatisticsResultFileName, false);
+          int numberOfCatchments = 0;
+
+          foreach (var catchmentId in loadEngine.LoadResultBufferStatistic)
+          {
+            // The header comes from the first catchment's keys only, so every catchment must have
+            // the same keys in the same order or the columns go out of line.
+            if (numberOfCatchments == 0)
+            {
+              string headers = "Catchment Name;Catchment ShortName;";
+              foreach (var key in catchmentId.Value.Keys)
+              {
+                headers += key + ";";
+              }
+              writer.WriteLine(headers);
+            }
+
+            string resultLine = LoadHelper.CatchmentDictionary[catchmentId.Key].Name + ";" + LoadHelper.CatchmentDictionary[catchmentId.Key].ShortName + ";";
+            foreach (var key in catchmentId.Value.Keys)
+            {
+              resultLine += catchmentId.Value[key] + ";";
+            }
+            writer.WriteLine(resultLine);
+            numberOfCatchments++;
+          }
+          writer.Flush();
+          writer.Close();
+        }
+        if (loadEngine.StatisticsResultFileType == StatisticsResultFileType.Shapefile)
+        {
+          var shapeFile = new ShapeFileFeatureSource(StatisticsResultFileName, ShapeFileReadWriteMode.ReadWrite);
+          shapeFile.Open();
+          shapeFile.BeginTransaction();
+
+          foreach (var catchmentId in loadEngine.LoadResultBufferStatistic)
+          {
+            // Only updates a catchment that matches exactly one feature by Shortname; no match or
+            // several matches means that catchment is skipped without a message.
+            Collection<Feature> features = shapeFile.GetFeaturesByColumnValue("Shortname", LoadHelper.CatchmentDictionary[catchmentId.Key].ShortName);
+            if (features.Count == 1)
+            {
+              foreach (var key in catchmentId.Value.Keys)
+              {
+                // dBase field names hold at most 10 characters, so keys are cut to fit, e.g.
+                // "TotalNitrogen" becomes "TotalNitro"; two keys sharing their first 10 characters
+                // write into the same column.
+                shapeFile.UpdateDbfData(features[0].Id, key.Substring(0, Math.Min(key.Length, 10)), catchmentId.Value[key].ToString());
+              }
+            }
+          }
+          shapeFile.CommitTransaction();
+          shapeFile.Close();
+        }
+        loadEngine.SendMessage(string.Format("file written {0}", LoadFileServiceEx.StatisticsResultFileName), EventArgs.Empty);
+      }
+
+      // Basin series are written only into files that already exist, and only into items whose
+      // name matches a result key; other items are left as they are.
+      if (LoadHelper.LoadData.LoadOutput.Basin)
+      {
+        foreach (var catchment in loadEngine.LoadResultBufferBasinTS)
+        {
+          if (File.Exists(_resultFileNames[catchment.Key]))
+          {
+            TSObject tsObject = (TSObject)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("8D914F4D-2A67-477D-B31C-7DD572CE2B97")));
+            tsObject.Connection.FilePath = _resultFileNames[catchment.Key];
+            tsObject.Connection.Open();
+
+            Dictionary<string, TSObject> itemResult = catchment.Value;
+            foreach (var keyname in itemResult.Keys)
+            {
+              int i = tsObject.FindItem(keyname);
+              if (i > 0 && itemResult[keyname].Count > 0)
+                tsObject.Item(i).SetData(itemResult[keyname].Item(1).GetData());
+            }
+
+            tsObject.Connection.Save();
+            loadEngine.SendMessage(string.Format("file written {0}", _resultFileNames[catchment.Key]), EventArgs.Empty);
+          }
+        }
+      }
+    }
+
+    public static void SaveShapeFile(string fileName, Collection<Feature> featureCollection, List<DbfColumn> dbfColumnList, ShapeFileType shapeFileType)
+    {
+      try
+      {
+        // Overwrites any existing shapefile; any error during create or write is swallowed, so a
+        // failed save gives no signal.
+        ShapeFileFeatureSource.CreateShapeFile(shapeFileType, fileName, dbfColumnList.ToArray(), System.Text.Encoding.Default, OverwriteMode.Overwrite);
+        ShapeFileFeatureSource shapeFileFeatureSource = new ShapeFileFeatureSource(fileName, ShapeFileReadWriteMode.ReadWrite);
+        shapeFileFeatureSource.Open();
+        shapeFileFeatureSource.BeginTransaction();
+        foreach (Feature feature in featureCollection)
+        {
+          shapeFileFeatureSource.AddFeature(feature);
+        }
+        shapeFileFeatureSource.CommitTransaction();
+        shapeFileFeatureSource.Close();
+      }
+      catch
+      {
+      }
+    }
+
+    public enum StatisticsResultFileType { Text, Shapefile }
+  }
+}
