@@ -10,9 +10,8 @@ namespace LANNOLOR.MHydro.Load.Engine
     [Obsolete("TSObject has very bad performance.  Use instead dfs directly.")]
     public static TSTime TSTime(string fileName)
     {
-      // Creates a new COM TSObject from its CLSID on every call, so each call opens the file
-      // again.
-      TSObject tsObject = (TSObject)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("8D914F4D-2A67-477D-B31C-7DD572CE2B97")));
+      // Creates a new TSObject on every call, so each call opens the file again.
+      TSObject tsObject = new TSObject();
       tsObject.Connection.FilePath = fileName;
       tsObject.Connection.Open();
       TSTime tsTime = tsObject.Time;
@@ -23,7 +22,7 @@ namespace LANNOLOR.MHydro.Load.Engine
     [Obsolete("TSObject has very bad performance.  Use instead dfs directly.")]
     public static TSItem TSItem(string fileName, int itemIndex)
     {
-      TSObject tsObject = (TSObject)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("8D914F4D-2A67-477D-B31C-7DD572CE2B97")));
+      TSObject tsObject = new TSObject();
       tsObject.Connection.FilePath = fileName;
       tsObject.Connection.Open();
       TSItem data = (TSItem)tsObject.Item(itemIndex);

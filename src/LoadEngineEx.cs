@@ -503,6 +503,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                 float[] baseflowDatas =
                     Dfs0Helper.TSItem(commit, loadCatchment.BaseflowItemNumber).GetData();
                 var outputDatas = ((float[])loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][theKey].Item(countOfTimeStep).GetData());
+                // The statistics take only the baseflow load, not the source loads already in the
+                // series.
+                var baseflowLoads = new float[outputDatas.Length];
 
                 for (int index = 0; index < outputDatas.Length; index++)
                 {                    
@@ -514,14 +517,15 @@ namespace LANNOLOR.MHydro.Load.Engine
                     string message;
                     // The load is the baseflow times the concentration; 0.5 flow at 2
                     // concentration adds 1 to the step.
-                    outputDatas[index] += (float)(baseflowDatas[timeOfBaseflow.GetTimeStepNr(timestepTime, out message) - 1]*concentration);
+                    baseflowLoads[index] = (float)(baseflowDatas[timeOfBaseflow.GetTimeStepNr(timestepTime, out message) - 1]*concentration);
+                    outputDatas[index] += baseflowLoads[index];
                 }
                 loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][theKey].Item(countOfTimeStep).SetData(outputDatas);
 
                 if (loadEngine.LoadData.LoadOutput.MapsAndStatistics)
                 {
                     double sum = 0;
-                    foreach (var unitData in outputDatas)
+                    foreach (var unitData in baseflowLoads)
                     {
                         float floatvalue = (float)unitData;
                         sum += floatvalue;
@@ -580,6 +584,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                     if (!wqComponent.Output) continue;
                     SendMessage(loadEngine, string.Format("\tcatchment {0}, component {1}", catchment.ShortName, wqComponent.Name), EventArgs.Empty);
                     datas[0] = 0;
+                    // The series is shared with earlier sources, so the statistics below take only
+                    // what this source adds to it.
+                    var previousDatas = ((float[])loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData());
                     foreach (var feature in features)
                     {
                         // The value is reset for every feature, so each point feature is added to
@@ -682,15 +689,16 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             tmpLoadCatchment = LoadHelper.LoadData.LoadCatchmentList.Find(c => c.CatchmentID == guid);
                         int countJudge = 0;
+                        int indexOfStep = 0;
                         statisticsValue[0] = 0;
 
                         var outputDatas = ((float[])loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData());
                         foreach (var data in outputDatas)
                         {
-                            var flt = (float)data;
+                            var flt = (float)data - previousDatas[indexOfStep++];
                             if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             {
-                                DateTime timeOfOutput = loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(countJudge + 1);
+                                DateTime timeOfOutput = loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(indexOfStep);
                                 // Both span bounds are included; without a matching load catchment
                                 // every step counts.
                                 bool ok = tmpLoadCatchment == null || !(tmpLoadCatchment.WQRunoffStart > timeOfOutput) && !(tmpLoadCatchment.WQRunoffEnd < timeOfOutput);                                
@@ -1008,6 +1016,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                     var outputDatas =
                         ((float[]) loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1)
                             .GetData());
+                    // The series is shared with earlier sources, so the statistics below take only
+                    // what this source adds to it.
+                    var previousDatas = (float[])outputDatas.Clone();
                     for (var index = 0; index < outputDatas.Length; index++)
                     {
                         float f_runoff = 1;
@@ -1051,15 +1062,16 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             tmpLoadCatchment = LoadHelper.LoadData.LoadCatchmentList.Find(c => c.CatchmentID == guid);
                         int countOfSpan = 0;
+                        int indexOfStep = 0;
                         statisticsValue[0] = 0;
 
                         foreach (var data in outputDatas)
                         {
-                            var flt = (float) data;
+                            var flt = (float) data - previousDatas[indexOfStep++];
                             if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             {
                                 DateTime timeOfOutput =
-                                    loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(countOfSpan + 1);
+                                    loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(indexOfStep);
                                 // I 'd like to include the bounds
                                 if (tmpLoadCatchment != null &&
                                     (tmpLoadCatchment.WQRunoffStart > timeOfOutput ||

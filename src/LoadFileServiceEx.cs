@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using LANNOLOR.MHydro.Data.WQ;
 using LANNOLOR.TimeSeries;
@@ -39,6 +40,58 @@ namespace LANNOLOR.MHydro.Load.Engine
 
       string message = string.Format("working directory is {0}", WorkingDirectory);
       loadEngine.SendMessage(message, EventArgs.Empty);
+    }
+
+    public static void CreateResultFile(this LoadEngine loadEngine)
+    {
+      var catchmentFeatures = new Collection<Feature>();
+      foreach (var catchment in LoadHelper.CatchmentDictionary.Values)
+      {
+        // The output series follow the catchment's own runoff series, which CheckSourceTimeSeries
+        // compares against the runoff of the load catchment.
+        var tsRunoff = new TSObject();
+        tsRunoff.Connection.FilePath = catchment.RunoffTs.FilePath;
+        tsRunoff.Connection.Open();
+
+        var resultFile = new TSObject();
+        resultFile.Time = tsRunoff.Time;
+        foreach (var loadResult in loadEngine.LoadResultBufferBasinTS[catchment.ObjectID])
+        {
+          loadResult.Value.Time = tsRunoff.Time;
+          loadResult.Value.AddItem(loadResult.Key, new float[tsRunoff.Time.NrTimeSteps]);
+          resultFile.AddItem(loadResult.Key, new float[tsRunoff.Time.NrTimeSteps]);
+        }
+
+        if (LoadHelper.LoadData.LoadOutput.Basin)
+        {
+          _resultFileNames[catchment.ObjectID] = Path.Combine(WorkingDirectory, catchment.ShortName + ".dfs0");
+          resultFile.Connection.FilePath = _resultFileNames[catchment.ObjectID];
+          resultFile.Connection.Save();
+        }
+
+        var feature = catchment.Shape.GetFeature();
+        feature.ColumnValues["Name"] = catchment.Name;
+        feature.ColumnValues["Shortname"] = catchment.ShortName;
+        catchmentFeatures.Add(feature);
+      }
+
+      if (LoadHelper.LoadData.LoadOutput.MapsAndStatistics)
+      {
+        var isShapefile = loadEngine.StatisticsResultFileType == StatisticsResultFileType.Shapefile;
+        StatisticsResultFileName = Path.Combine(WorkingDirectory, isShapefile ? "Statistics.shp" : "Statistics.txt");
+        if (isShapefile)
+        {
+          var dbfColumnList = new List<DbfColumn>();
+          dbfColumnList.Add(new DbfColumn("Name", DbfColumnType.Character, 50, 0));
+          dbfColumnList.Add(new DbfColumn("Shortname", DbfColumnType.Character, 50, 0));
+          // One column per statistic key, cut to the 10 characters that SaveResultFile writes.
+          var columnNames = loadEngine.LoadResultBufferStatistic.Values.SelectMany(statistic => statistic.Keys)
+            .Select(key => key.Substring(0, Math.Min(key.Length, 10))).Distinct();
+          foreach (var columnName in columnNames)
+            dbfColumnList.Add(new DbfColumn(columnName, DbfColumnType.Numeric, 20, 10));
+          SaveShapeFile(StatisticsResultFileName, catchmentFeatures, dbfColumnList, ShapeFileType.Polygon);
+        }
+      }
     }
 
     public static void SaveResultFile(this LoadEngine loadEngine)
@@ -112,7 +165,7 @@ namespace LANNOLOR.MHydro.Load.Engine
         {
           if (File.Exists(_resultFileNames[catchment.Key]))
           {
-            TSObject tsObject = (TSObject)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("8D914F4D-2A67-477D-B31C-7DD572CE2B97")));
+            TSObject tsObject = new TSObject();
             tsObject.Connection.FilePath = _resultFileNames[catchment.Key];
             tsObject.Connection.Open();
 
