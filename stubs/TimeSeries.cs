@@ -155,7 +155,7 @@ namespace LANNOLOR.TimeSeries
             Statistics = new TSStatistics(this);
         }
 
-        public string Name { get; set; }
+        public string Name { get; private set; }
 
         public int Size
         {
