@@ -169,10 +169,14 @@ namespace LANNOLOR.MHydro.Load.Engine
             foreach (var id in LoadHelper.CatchmentDictionary.Keys)
             {
                 var catchment = LoadHelper.CatchmentDictionary[id];
-                // Every catchment must be in the buffer, otherwise this lookup throws.
+                // A catchment whose runoff file is missing is not in the buffer; Initialize has
+                // failed for it already.
+                if (!loadEngine.BufferCatchment.ContainsKey(catchment.ObjectID)) continue;
                 var timeOfRunoff = loadEngine.BufferCatchment[catchment.ObjectID].TS.Time;
                 foreach (var wqComponent in loadSource.LoadWQComponentList.Where(wq => wq.Output))
                 {
+                    // Without every runoff series Initialize makes no output series to compare.
+                    if (loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Count == 0) continue;
                     var length = loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData().Length;
                     // Runoff distribution reads the runoff at each output step, so both series
                     // must have the same step count.
@@ -249,6 +253,10 @@ namespace LANNOLOR.MHydro.Load.Engine
                     }
                     catch
                     {
+                        RESULT = false;
+                        SendMessage(loadEngine,
+                            string.Format("\tshapefile cannot be read: {0}", loadEngine.LoadData.LoadDecay.RiverNetworkFile),
+                            EventArgs.Empty);
                     }
                 }
                 else
@@ -575,7 +583,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                 var catchment = LoadHelper.CatchmentDictionary[guid];
                 var loadCatchment = loadEngine.LoadData.LoadCatchmentList.Find(c => c.CatchmentID == catchment.ObjectID);
                 //find corresponding catchment and subcatchment to capture the time seris of runoff or catchment runoff
-                var runoffIndexOfCatchment = loadCatchment.TotalRunoffItemNumber;
+                // Without a load catchment the buffer holds the catchment's own series, item 1, as
+                // in Initialize.
+                var runoffIndexOfCatchment = ReferenceEquals(loadCatchment, null) ? 1 : loadCatchment.TotalRunoffItemNumber;
 
                 var features = shapefileFeatureLayer.QueryTools.GetFeaturesIntersecting(catchment.Shape, fieldsOrColumns);
                 // support multiple pollution components at one same position
@@ -638,9 +648,10 @@ namespace LANNOLOR.MHydro.Load.Engine
                                 var featureShape = feature.GetShape();
                                 if (featureShape is PolygonShape)
                                 {
-                                    // A polygon feature in a point source adds its load once for
-                                    // every stored distance of the source, without dividing by
-                                    // their count.
+                                    // A polygon feature in a point source shares its load
+                                    // equally over the stored distances of the source, as a
+                                    // district does over its grid cells.
+                                    var totalDistanceNumber = loadEngine.LoadSourceDistances[loadSource.ID].Count;
                                     foreach (var distance in loadEngine.LoadSourceDistances[loadSource.ID].Values)
                                     {
                                         var d = distance;
@@ -649,7 +660,8 @@ namespace LANNOLOR.MHydro.Load.Engine
                                                               *
                                                               (float)
                                                                   Math.Exp(-factor*wqComponent.DecayRate*d/
-                                                                           1000.0);
+                                                                           1000.0)/
+                                                              totalDistanceNumber;
                                     }
                                 }
                                 else if (featureShape is PointShape)
@@ -961,7 +973,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                 var catchment = LoadHelper.CatchmentDictionary[guid];
                 var loadCatchment = loadEngine.LoadData.LoadCatchmentList.Find(c => c.CatchmentID == catchment.ObjectID);
                 //find corresponding catchment and subcatchment to capture the time seris of runoff or catchment runoff
-                var runoffIndexOfCatchment = loadCatchment.TotalRunoffItemNumber;
+                // Without a load catchment the buffer holds the catchment's own series, item 1, as
+                // in Initialize.
+                var runoffIndexOfCatchment = ReferenceEquals(loadCatchment, null) ? 1 : loadCatchment.TotalRunoffItemNumber;
 
                 var features = shapefileFeatureLayer.QueryTools.GetFeaturesIntersecting(catchment.Shape,
                     fieldsOrColumns);                

@@ -17,10 +17,9 @@ namespace LANNOLOR.MHydro.Load.Engine
         {
             List<string> loadsNames = new List<string>();
             loadsNames.AddRange(GetNamesOfPresentLoads(LoadHelper.LoadData.LoadSourceList));
-            // Each half is de-duplicated on its own, but the two are simply appended, so a load
-            // named both as a source output and in a catchment appears twice.
+            // A load named both as a source output and in a catchment is listed once.
             loadsNames.AddRange(GetNamesOfPresentLoads(LoadHelper.LoadData.LoadCatchmentList));
-            return loadsNames;
+            return loadsNames.Distinct().ToList();
         }
 
         /// <summary>

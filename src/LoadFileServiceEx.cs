@@ -101,7 +101,7 @@ namespace LANNOLOR.MHydro.Load.Engine
         if (loadEngine.StatisticsResultFileType == StatisticsResultFileType.Text)
         {
           // Writes semicolon-separated text and overwrites any existing file.
-          var writer = new StreamWriter(StatisticsResultFileName, false);
+          using var writer = new StreamWriter(StatisticsResultFileName, false);
           int numberOfCatchments = 0;
 
           foreach (var catchmentId in loadEngine.LoadResultBufferStatistic)
@@ -133,26 +133,32 @@ namespace LANNOLOR.MHydro.Load.Engine
         {
           var shapeFile = new ShapeFileFeatureSource(StatisticsResultFileName, ShapeFileReadWriteMode.ReadWrite);
           shapeFile.Open();
-          shapeFile.BeginTransaction();
-
-          foreach (var catchmentId in loadEngine.LoadResultBufferStatistic)
+          try
           {
-            // Only updates a catchment that matches exactly one feature by Shortname; no match or
-            // several matches means that catchment is skipped without a message.
-            Collection<Feature> features = shapeFile.GetFeaturesByColumnValue("Shortname", LoadHelper.CatchmentDictionary[catchmentId.Key].ShortName);
-            if (features.Count == 1)
+            shapeFile.BeginTransaction();
+
+            foreach (var catchmentId in loadEngine.LoadResultBufferStatistic)
             {
-              foreach (var key in catchmentId.Value.Keys)
+              // Only updates a catchment that matches exactly one feature by Shortname; no match or
+              // several matches means that catchment is skipped without a message.
+              Collection<Feature> features = shapeFile.GetFeaturesByColumnValue("Shortname", LoadHelper.CatchmentDictionary[catchmentId.Key].ShortName);
+              if (features.Count == 1)
               {
-                // dBase field names hold at most 10 characters, so keys are cut to fit, e.g.
-                // "TotalNitrogen" becomes "TotalNitro"; two keys sharing their first 10 characters
-                // write into the same column.
-                shapeFile.UpdateDbfData(features[0].Id, key.Substring(0, Math.Min(key.Length, 10)), catchmentId.Value[key].ToString());
+                foreach (var key in catchmentId.Value.Keys)
+                {
+                  // dBase field names hold at most 10 characters, so keys are cut to fit, e.g.
+                  // "TotalNitrogen" becomes "TotalNitro"; two keys sharing their first 10 characters
+                  // write into the same column.
+                  shapeFile.UpdateDbfData(features[0].Id, key.Substring(0, Math.Min(key.Length, 10)), catchmentId.Value[key].ToString());
+                }
               }
             }
+            shapeFile.CommitTransaction();
           }
-          shapeFile.CommitTransaction();
-          shapeFile.Close();
+          finally
+          {
+            shapeFile.Close();
+          }
         }
         loadEngine.SendMessage(string.Format("file written {0}", LoadFileServiceEx.StatisticsResultFileName), EventArgs.Empty);
       }
@@ -188,8 +194,8 @@ namespace LANNOLOR.MHydro.Load.Engine
     {
       try
       {
-        // Overwrites any existing shapefile; any error during create or write is swallowed, so a
-        // failed save gives no signal.
+        // Overwrites any existing shapefile; an error during create or write is thrown on with
+        // the file's name.
         ShapeFileFeatureSource.CreateShapeFile(shapeFileType, fileName, dbfColumnList.ToArray(), System.Text.Encoding.Default, OverwriteMode.Overwrite);
         ShapeFileFeatureSource shapeFileFeatureSource = new ShapeFileFeatureSource(fileName, ShapeFileReadWriteMode.ReadWrite);
         shapeFileFeatureSource.Open();
@@ -201,8 +207,9 @@ namespace LANNOLOR.MHydro.Load.Engine
         shapeFileFeatureSource.CommitTransaction();
         shapeFileFeatureSource.Close();
       }
-      catch
+      catch (Exception exception)
       {
+        throw new IOException(string.Format("shapefile not saved: {0}", fileName), exception);
       }
     }
 

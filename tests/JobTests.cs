@@ -66,12 +66,16 @@ namespace LANNOLOR.MHydro.Load.Engine.Tests
             using (var setup = new TestSetup())
             {
                 var a = setup.Catchment("A", 0, setup.Series("a.dfs0", Flows, "1;0;0;1", "1;0;0;1"));
+                // B has no load catchment, so its own runoff series is used.
+                var b = setup.Catchment("B", 2000, setup.Series("b.dfs0", "Runoff", "1", "1"));
+                LoadHelper.LoadData.LoadCatchmentList.Remove(b);
                 setup.Source(LoadSource.DistrictShapeFileTypeEnum.Point, District(Point(500, 500), 4), District(Point(1500, 500), 6), District(Point(2500, 500), 99));
 
                 var loadEngine = Run();
 
                 Assert.Equal(new float[] { 10, 10 }, Output(loadEngine, a, "N"));
                 Assert.Equal(10, Statistic(loadEngine, a, "N"), 6);
+                Assert.Equal(new float[] { 99, 99 }, Output(loadEngine, b, "N"));
             }
         }
 
@@ -81,12 +85,15 @@ namespace LANNOLOR.MHydro.Load.Engine.Tests
             using (var setup = new TestSetup())
             {
                 var a = setup.Catchment("A", 0, setup.Series("a.dfs0", Flows, "1;0;0;1", "1;0;0;1"));
+                var b = setup.Catchment("B", 2000, setup.Series("b.dfs0", "Runoff", "1", "1"));
+                LoadHelper.LoadData.LoadCatchmentList.Remove(b);
                 setup.Source(LoadSource.DistrictShapeFileTypeEnum.Field, District(Rect(1000, 0, 3000, 2000), 40));
 
                 var loadEngine = Run();
 
                 Assert.Equal(new float[] { 20, 20 }, Output(loadEngine, a, "N"));
                 Assert.Equal(20, Statistic(loadEngine, a, "N"), 6);
+                Assert.Equal(new float[] { 20, 20 }, Output(loadEngine, b, "N"));
             }
         }
 
@@ -160,7 +167,7 @@ namespace LANNOLOR.MHydro.Load.Engine.Tests
                 Assert.Equal(new[] { "N", "N" }, LoadEngineHelper.GetNamesOfPresentLoads(source));
                 Assert.Equal(new[] { "N" }, LoadEngineHelper.GetNamesOfPresentLoads(LoadHelper.LoadData.LoadSourceList));
                 Assert.Equal(new[] { "O", "N" }, LoadEngineHelper.GetNamesOfPresentLoads(a));
-                Assert.Equal(new[] { "N", "O", "N" }, LoadEngineHelper.GetNamesOfPresentLoads());
+                Assert.Equal(new[] { "N", "O" }, LoadEngineHelper.GetNamesOfPresentLoads());
             }
         }
 
@@ -204,6 +211,9 @@ namespace LANNOLOR.MHydro.Load.Engine.Tests
                 Assert.Equal("field", saved.ColumnValues["Name"]);
                 Assert.Equal(2, double.Parse(saved.ColumnValues["Area"]));
                 Assert.Equal(2, ((AreaBaseShape)saved.GetShape()).GetArea(GeographyUnit.Meter, AreaUnit.SquareKilometers), 6);
+
+                // a shapefile that cannot be written is not taken as saved
+                Assert.ThrowsAny<IOException>(() => LoadFileServiceEx.SaveShapeFile(Path.Combine(setup.Folder, "missing", "saved.shp"), new System.Collections.ObjectModel.Collection<Feature> { feature }, columns, ShapeFileType.Polygon));
             }
         }
 

@@ -46,17 +46,17 @@ namespace LANNOLOR.MHydro.Load.Engine.Tests
             using (var setup = new TestSetup())
             {
                 var a = setup.Catchment("A", 0, setup.Series("a.dfs0", Flows, "1;0;0;1"));
+                setup.Source(LoadSource.DistrictShapeFileTypeEnum.Field, District(Rect(0, 0, 2000, 2000), 100));
                 var plants = setup.Source(LoadSource.DistrictShapeFileTypeEnum.Point, District(Point(500, 500), 10));
                 plants.Category = "industry";
                 plants.LoadReductionFactor["D1"]["N"] = 0.5;
                 plants.LoadWQComponentList[0].Scaling = 2;
                 plants.LoadWQComponentList[0].Unit = eumUnit.GramPerSecond;
-                setup.Source(LoadSource.DistrictShapeFileTypeEnum.Field, District(Rect(0, 0, 2000, 2000), 100));
                 LoadHelper.TargetUnitStatistics = eumUnit.TonPerYear;
 
                 var loadEngine = Run();
 
-                // 10 * 0.5 * 2 g/s = 864 kg/day; the district adds 100 kg/day to the same series
+                // 10 * 0.5 * 2 g/s = 864 kg/day, added to the district's 100 kg/day in the same series
                 Assert.Equal(964, Output(loadEngine, a, "N")[0], 3);
                 Assert.Equal(964 * 0.365, Statistic(loadEngine, a, "N"), 3);
                 Assert.Equal(864 * 0.365, Statistic(loadEngine, a, "N_industry"), 3);
@@ -169,13 +169,14 @@ namespace LANNOLOR.MHydro.Load.Engine.Tests
             using (var setup = new TestSetup())
             {
                 var a = setup.Catchment("A", 0, Path.Combine(setup.Folder, "missing.dfs0"));
+                setup.Catchment("B", 2000, setup.Series("b.dfs0", Flows, "1;0;0;1", "1;0;0;1"));
+                setup.Source(LoadSource.DistrictShapeFileTypeEnum.Point, District(Point(500, 500), 10)).DistributeAccordingToRunoff = true;
                 Assert.False(new LoadEngine(LoadHelper.LoadData).Initialize());
                 Assert.Contains("\tfile not found " + a.TotalRunoffFile, setup.Messages);
 
                 // the catchment's own series has two steps, the load catchment's runoff three
                 a.TotalRunoffFile = setup.Series("a.dfs0", Flows, "1;0;0;1", "1;0;0;1", "1;0;0;1");
                 LoadHelper.CatchmentDictionary[a.CatchmentID].RunoffTs.FilePath = setup.Series("own.dfs0", "Runoff", "1", "1");
-                setup.Source(LoadSource.DistrictShapeFileTypeEnum.Point, District(Point(500, 500), 10)).DistributeAccordingToRunoff = true;
                 Assert.False(new LoadEngine(LoadHelper.LoadData).Initialize());
                 Assert.Contains("\t[N] A: 3 vs. 2", setup.Messages);
             }
