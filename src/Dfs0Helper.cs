@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using LANNOLOR.Generic.MikeZero.DFS;
 using LANNOLOR.TimeSeries;
 
@@ -15,7 +14,6 @@ namespace LANNOLOR.MHydro.Load.Engine
       tsObject.Connection.FilePath = fileName;
       tsObject.Connection.Open();
       TSTime tsTime = tsObject.Time;
-      tsObject = null;
       return tsTime;
     }
 
@@ -25,8 +23,7 @@ namespace LANNOLOR.MHydro.Load.Engine
       TSObject tsObject = new TSObject();
       tsObject.Connection.FilePath = fileName;
       tsObject.Connection.Open();
-      TSItem data = (TSItem)tsObject.Item(itemIndex);
-      tsObject = null;
+      TSItem data = tsObject.Item(itemIndex);
       return data;
     }
 
@@ -64,9 +61,7 @@ namespace LANNOLOR.MHydro.Load.Engine
         // Takes the first and last entries of the time axis; any exception here, such as an empty
         // axis, leaves the defaults in place.
         start = timeAxis.GetDateTimes()[0];
-        int NumberOfTimeSteps = timeAxis.NumberOfTimeSteps;
-
-        end = timeAxis.GetDateTimes()[NumberOfTimeSteps - 1];
+        end = timeAxis.GetDateTimes()[timeAxis.NumberOfTimeSteps - 1];
 
 
       }

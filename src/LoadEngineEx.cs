@@ -89,8 +89,6 @@ namespace LANNOLOR.MHydro.Load.Engine
                     TSAverage = tsRunoff.Item(itemNumber).Statistics.GetAverageValue()
                 };
 
-                tsRunoff = null;
-
 
                 //input for output dfs0 of loads
                 var loadResultBufferStatistic = new Dictionary<string, double>();
@@ -317,7 +315,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_TOTAL_RUNOFF += (double)tsRunoff.GetDataForTimeStepNr(index);
+                            RESULT_TOTAL_RUNOFF += tsRunoff.GetDataForTimeStepNr(index);
                             countOfTotalRunoff += 1;
                         }
                     }
@@ -343,7 +341,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_OVERLAND_FLOW += (double)tsRunoff.GetDataForTimeStepNr(index);
+                            RESULT_OVERLAND_FLOW += tsRunoff.GetDataForTimeStepNr(index);
                             countOfOverlandFlow += 1;
                         }
                     }
@@ -367,7 +365,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_INTER_FLOW += (double)tsRunoff.GetDataForTimeStepNr(index);
+                            RESULT_INTER_FLOW += tsRunoff.GetDataForTimeStepNr(index);
                             countOfInterFlow += 1;
                         }
                     }
@@ -391,7 +389,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_BASE_FLOW += (double)tsRunoff.GetDataForTimeStepNr(index);
+                            RESULT_BASE_FLOW += tsRunoff.GetDataForTimeStepNr(index);
                             countOfBaseFlow += 1;
                         }
                     }
@@ -510,7 +508,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                 var timeOfBaseflow = Dfs0Helper.TSTime(commit);
                 float[] baseflowDatas =
                     Dfs0Helper.TSItem(commit, loadCatchment.BaseflowItemNumber).GetData();
-                var outputDatas = ((float[])loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][theKey].Item(countOfTimeStep).GetData());
+                var outputDatas = loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][theKey].Item(countOfTimeStep).GetData();
                 // The statistics take only the baseflow load, not the source loads already in the
                 // series.
                 var baseflowLoads = new float[outputDatas.Length];
@@ -533,10 +531,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                 if (loadEngine.LoadData.LoadOutput.MapsAndStatistics)
                 {
                     double sum = 0;
-                    foreach (var unitData in baseflowLoads)
+                    foreach (var baseflowLoad in baseflowLoads)
                     {
-                        float floatvalue = (float)unitData;
-                        sum += floatvalue;
+                        sum += baseflowLoad;
                     }
                     // A single step is already its own mean, so only longer series are divided.
                     if(outputDatas.Length > 1)
@@ -596,7 +593,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                     datas[0] = 0;
                     // The series is shared with earlier sources, so the statistics below take only
                     // what this source adds to it.
-                    var previousDatas = ((float[])loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData());
+                    var previousDatas = loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData();
                     foreach (var feature in features)
                     {
                         // The value is reset for every feature, so each point feature is added to
@@ -627,7 +624,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         }
 
                         //some data is present
-                        var outputDatas = ((float[])loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData());
+                        var outputDatas = loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData();
 
                         for (var index = 0; index < outputDatas.Length; index++)
                         {                            
@@ -654,12 +651,11 @@ namespace LANNOLOR.MHydro.Load.Engine
                                     var totalDistanceNumber = loadEngine.LoadSourceDistances[loadSource.ID].Count;
                                     foreach (var distance in loadEngine.LoadSourceDistances[loadSource.ID].Values)
                                     {
-                                        var d = distance;
                                         outputDatas[index] += ((float)datas[0])*f_runoff
                                                               *f_a
                                                               *
                                                               (float)
-                                                                  Math.Exp(-factor*wqComponent.DecayRate*d/
+                                                                  Math.Exp(-factor*wqComponent.DecayRate*distance/
                                                                            1000.0)/
                                                               totalDistanceNumber;
                                     }
@@ -704,10 +700,10 @@ namespace LANNOLOR.MHydro.Load.Engine
                         int indexOfStep = 0;
                         statisticsValue[0] = 0;
 
-                        var outputDatas = ((float[])loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData());
+                        var outputDatas = loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData();
                         foreach (var data in outputDatas)
                         {
-                            var flt = (float)data - previousDatas[indexOfStep++];
+                            var flt = data - previousDatas[indexOfStep++];
                             if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             {
                                 DateTime timeOfOutput = loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(indexOfStep);
@@ -766,7 +762,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         //implied ReturningColumn = AllColumns
                         foreach (var kv in LoadHelper.BranchDictionary.Values)
                         {
-                            riverNetworkLayer.InternalFeatures.Add(kv.ShortName, ((BaseShape)kv.Shape).GetFeature());
+                            riverNetworkLayer.InternalFeatures.Add(kv.ShortName, kv.Shape.GetFeature());
                         }
                     }
                     else
@@ -832,7 +828,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                                 for (int indexOfColumn = 0; indexOfColumn <= countInRow; indexOfColumn++)
                                 {
                                     var rect = new RectangleShape(new PointShape(upperLeft.X + indexOfColumn * factor, upperLeft.Y - indexOfRow * factor), new PointShape(upperLeft.X + (indexOfColumn + 1) * factor, upperLeft.Y - (indexOfRow + 1) * factor));
-                                    rectangleOfDistrict.InternalFeatures.Add(((BaseShape)rect).GetFeature());
+                                    rectangleOfDistrict.InternalFeatures.Add(rect.GetFeature());
                                 }
                             rectangleOfDistrict.FeatureSource.CommitTransaction();
 
@@ -879,7 +875,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                             //implied ReturningColumn = AllColumns
                             foreach (var kv in LoadHelper.BranchDictionary.Values)
                             {
-                                riverNetworkLayer.InternalFeatures.Add(kv.ShortName, ((BaseShape)kv.Shape).GetFeature());
+                                riverNetworkLayer.InternalFeatures.Add(kv.ShortName, kv.Shape.GetFeature());
                             }
                         }
                         else
@@ -905,14 +901,14 @@ namespace LANNOLOR.MHydro.Load.Engine
                             // Starts at double.MaxValue, so a point with no branch in its
                             // catchment keeps that value and its decay factor becomes zero.
                             var value = double.MaxValue;
-                            var point = (PointShape)(feature.GetShape());
+                            var point = (PointShape)feature.GetShape();
                             
                             //LINQ
                             foreach (var branchFeature in coll_mh_branches.Where(bf => bf.Intersects(catchmentFeature)))
                             {
                                 // The distance is measured only to the part of each branch inside
                                 // the catchment, not to the whole network.
-                                value = Math.Min(value, ((BaseShape)point).GetDistanceTo(branchFeature.GetIntersection(catchmentFeature), GeographyUnit.Meter, DistanceUnit.Meter));
+                                value = Math.Min(value, point.GetDistanceTo(branchFeature.GetIntersection(catchmentFeature), GeographyUnit.Meter, DistanceUnit.Meter));
                             }
 
                             distance[point] = value;
@@ -997,8 +993,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         // Features with zero area are skipped so the area share never divides by
                         // zero.
                         if (area < double.Epsilon) continue;
-                        var shapeOfCatchment = catchment.Shape;
-                        var intersectArea = ((AreaBaseShape)shapeOfCatchment).GetIntersection(feature).GetArea(GeographyUnit.Meter, AreaUnit.SquareKilometers);
+                        var intersectArea = ((AreaBaseShape)catchment.Shape).GetIntersection(feature).GetArea(GeographyUnit.Meter, AreaUnit.SquareKilometers);
                         // TryParse return false when failure
                         if (double.TryParse(feature.ColumnValues[loadSource.DistrictValueField], out value))
                         {
@@ -1028,8 +1023,7 @@ namespace LANNOLOR.MHydro.Load.Engine
 
                     //some data is present
                     var outputDatas =
-                        ((float[]) loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1)
-                            .GetData());
+                        loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData();
                     // The series is shared with earlier sources, so the statistics below take only
                     // what this source adds to it.
                     var previousDatas = (float[])outputDatas.Clone();
@@ -1052,14 +1046,13 @@ namespace LANNOLOR.MHydro.Load.Engine
                             var totalDistanceNumber = loadEngine.LoadSourceDistances[loadSource.ID].Count;
                             foreach (var distance in loadEngine.LoadSourceDistances[loadSource.ID].Values)
                             {
-                                var d = distance;
                                 // Each grid distance gets an equal share of the load, so the sum
                                 // over all cells is the load times the mean decay factor; with two
                                 // cells at 0 and 1000 m, rate 1 and factor 1 the result is
                                 // load*(1+e^-1)/2, about 0.68 of the load.
                                 outputDatas[index] += ((float) datas[0])*f_runoff*f_a*
                                                       (float)
-                                                      Math.Exp(-factor*wqComponent.DecayRate*d/1000.0)/
+                                                      Math.Exp(-factor*wqComponent.DecayRate*distance/1000.0)/
                                                       totalDistanceNumber;
                             }
                         }
@@ -1081,7 +1074,7 @@ namespace LANNOLOR.MHydro.Load.Engine
 
                         foreach (var data in outputDatas)
                         {
-                            var flt = (float) data - previousDatas[indexOfStep++];
+                            var flt = data - previousDatas[indexOfStep++];
                             if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             {
                                 DateTime timeOfOutput =

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using LANNOLOR.MHydro.Data.WQ;
 using LANNOLOR.TimeSeries;
 using ThinkGeo.MapSuite.Core;
