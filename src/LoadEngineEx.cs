@@ -180,9 +180,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                     // must have the same step count.
                     if (timeOfRunoff.NrTimeSteps != length)
                     {
-                        string commit = string.Format("\t[{0}] {1}: {2} vs. {3}", wqComponent.Name, catchment.Name,
+                        string message = string.Format("\t[{0}] {1}: {2} vs. {3}", wqComponent.Name, catchment.Name,
                             timeOfRunoff.NrTimeSteps, length);
-                        SendMessage(loadEngine, commit, EventArgs.Empty);
+                        SendMessage(loadEngine, message, EventArgs.Empty);
                         RESULT = false;
                     }
                 }
@@ -279,7 +279,7 @@ namespace LANNOLOR.MHydro.Load.Engine
 
         public static void CalculateQmean(this LoadEngine loadEngine)
         {
-            double RESULT;
+            double qmean;
             foreach (var loadCatchment in loadEngine.LoadData.LoadCatchmentList)
             {
                 if (!LoadHelper.CatchmentDictionary.ContainsKey(loadCatchment.CatchmentID))
@@ -291,22 +291,22 @@ namespace LANNOLOR.MHydro.Load.Engine
 
                 SendMessage(loadEngine, string.Format("calculating Qmean of {0}", catchment.Name), EventArgs.Empty);
 
-                double RESULT_TOTAL_RUNOFF;
-                double RESULT_OVERLAND_FLOW;
-                double RESULT_INTER_FLOW;
-                double RESULT_BASE_FLOW;
+                double sumOfTotalRunoff;
+                double sumOfOverlandFlow;
+                double sumOfInterFlow;
+                double sumOfBaseFlow;
                 int countOfTotalRunoff;
                 int countOfOverlandFlow;
                 int countOfInterFlow;
                 int countOfBaseFlow;
 
                 //total runoff, reference runoff, q ref_overland, q ref_interflow
-                var commit = loadCatchment.TotalRunoffFile;
-                if (File.Exists(commit))
+                var fileName = loadCatchment.TotalRunoffFile;
+                if (File.Exists(fileName))
                 {
-                    var timeOfRunoff = Dfs0Helper.TSTime(commit);
-                    var tsRunoff = Dfs0Helper.TSItem(commit, loadCatchment.TotalRunoffItemNumber);
-                    RESULT_TOTAL_RUNOFF = 0;
+                    var timeOfRunoff = Dfs0Helper.TSTime(fileName);
+                    var tsRunoff = Dfs0Helper.TSItem(fileName, loadCatchment.TotalRunoffItemNumber);
+                    sumOfTotalRunoff = 0;
                     countOfTotalRunoff = 0;
                     for (int index = 1; index <= tsRunoff.Size; index++)
                     {
@@ -315,7 +315,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_TOTAL_RUNOFF += tsRunoff.GetDataForTimeStepNr(index);
+                            sumOfTotalRunoff += tsRunoff.GetDataForTimeStepNr(index);
                             countOfTotalRunoff += 1;
                         }
                     }
@@ -324,16 +324,16 @@ namespace LANNOLOR.MHydro.Load.Engine
                 {
                     // Any missing file skips the catchment, so its BufferBasinQmean keeps its
                     // earlier value or none at all.
-                    SendMessage(loadEngine, string.IsNullOrEmpty(commit) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}",commit), EventArgs.Empty);
+                    SendMessage(loadEngine, string.IsNullOrEmpty(fileName) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}",fileName), EventArgs.Empty);
                     continue;
                 }
 
-                commit = loadCatchment.OverlandflowFile;
-                if (File.Exists(commit))
+                fileName = loadCatchment.OverlandflowFile;
+                if (File.Exists(fileName))
                 {
-                    var timeOfRunoff = Dfs0Helper.TSTime(commit);
-                    var tsRunoff = Dfs0Helper.TSItem(commit, loadCatchment.OverlandflowItemNumber);
-                    RESULT_OVERLAND_FLOW = 0;
+                    var timeOfRunoff = Dfs0Helper.TSTime(fileName);
+                    var tsRunoff = Dfs0Helper.TSItem(fileName, loadCatchment.OverlandflowItemNumber);
+                    sumOfOverlandFlow = 0;
                     countOfOverlandFlow = 0;
                     for (int index = 1; index <= tsRunoff.Size; index++)
                     {
@@ -341,23 +341,23 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_OVERLAND_FLOW += tsRunoff.GetDataForTimeStepNr(index);
+                            sumOfOverlandFlow += tsRunoff.GetDataForTimeStepNr(index);
                             countOfOverlandFlow += 1;
                         }
                     }
                 }
                 else
                 {
-                    SendMessage(loadEngine, string.IsNullOrEmpty(commit) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}", commit), EventArgs.Empty);
+                    SendMessage(loadEngine, string.IsNullOrEmpty(fileName) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}", fileName), EventArgs.Empty);
                     continue;
                 }
 
-                commit = loadCatchment.InterflowFile;
-                if (File.Exists(commit))
+                fileName = loadCatchment.InterflowFile;
+                if (File.Exists(fileName))
                 {
-                    var timeOfRunoff = Dfs0Helper.TSTime(commit);
-                    var tsRunoff = Dfs0Helper.TSItem(commit, loadCatchment.InterflowItemNumber);
-                    RESULT_INTER_FLOW = 0;
+                    var timeOfRunoff = Dfs0Helper.TSTime(fileName);
+                    var tsRunoff = Dfs0Helper.TSItem(fileName, loadCatchment.InterflowItemNumber);
+                    sumOfInterFlow = 0;
                     countOfInterFlow = 0;
                     for (int index = 1; index <= tsRunoff.Size; index++)
                     {
@@ -365,23 +365,23 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_INTER_FLOW += tsRunoff.GetDataForTimeStepNr(index);
+                            sumOfInterFlow += tsRunoff.GetDataForTimeStepNr(index);
                             countOfInterFlow += 1;
                         }
                     }
                 }
                 else
                 {
-                    SendMessage(loadEngine, string.IsNullOrEmpty(commit) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}", commit), EventArgs.Empty);
+                    SendMessage(loadEngine, string.IsNullOrEmpty(fileName) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}", fileName), EventArgs.Empty);
                     continue;
                 }
 
-                commit = loadCatchment.BaseflowFile;
-                if (File.Exists(commit))
+                fileName = loadCatchment.BaseflowFile;
+                if (File.Exists(fileName))
                 {
-                    var timeOfRunoff = Dfs0Helper.TSTime(commit);
-                    var tsRunoff = Dfs0Helper.TSItem(commit, loadCatchment.BaseflowItemNumber);
-                    RESULT_BASE_FLOW = 0;
+                    var timeOfRunoff = Dfs0Helper.TSTime(fileName);
+                    var tsRunoff = Dfs0Helper.TSItem(fileName, loadCatchment.BaseflowItemNumber);
+                    sumOfBaseFlow = 0;
                     countOfBaseFlow = 0;
                     for (int index = 1; index <= tsRunoff.Size; index++)
                     {
@@ -389,18 +389,18 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (DateTime.Compare(timeOfStep, loadCatchment.WQRunoffStart) >= 0 &&
                             DateTime.Compare(timeOfStep, loadCatchment.WQRunoffEnd) <= 0)
                         {
-                            RESULT_BASE_FLOW += tsRunoff.GetDataForTimeStepNr(index);
+                            sumOfBaseFlow += tsRunoff.GetDataForTimeStepNr(index);
                             countOfBaseFlow += 1;
                         }
                     }
                 }
                 else
                 {
-                    SendMessage(loadEngine, string.IsNullOrEmpty(commit) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}", commit), EventArgs.Empty);
+                    SendMessage(loadEngine, string.IsNullOrEmpty(fileName) ? "\tskipped, usage of total runoff" : string.Format("\tskipped because missing file {0}", fileName), EventArgs.Empty);
                     continue;
                 }
 
-                RESULT = 0;
+                qmean = 0;
                 // If any component has no step in the WQ runoff span the result stays 0 rather
                 // than dividing by zero.
                 if (countOfOverlandFlow > 0 && countOfInterFlow > 0 && countOfBaseFlow > 0)
@@ -409,27 +409,27 @@ namespace LANNOLOR.MHydro.Load.Engine
                     // component; means 2, 1 and 1 give 0.75 jointly, or 0.5 with overland flow
                     // alone.
                     if (loadCatchment.JointlyDealWithOverlandflowAndInterflow)
-                        RESULT = (RESULT_OVERLAND_FLOW/countOfOverlandFlow + RESULT_INTER_FLOW/countOfInterFlow)
-                                 / (RESULT_OVERLAND_FLOW/countOfOverlandFlow + RESULT_INTER_FLOW/countOfInterFlow +
-                                    RESULT_BASE_FLOW/countOfBaseFlow);
+                        qmean = (sumOfOverlandFlow/countOfOverlandFlow + sumOfInterFlow/countOfInterFlow)
+                                 / (sumOfOverlandFlow/countOfOverlandFlow + sumOfInterFlow/countOfInterFlow +
+                                    sumOfBaseFlow/countOfBaseFlow);
                     else
-                        RESULT = (RESULT_OVERLAND_FLOW/countOfOverlandFlow)
+                        qmean = (sumOfOverlandFlow/countOfOverlandFlow)
                                  /
-                                 (RESULT_OVERLAND_FLOW/countOfOverlandFlow + RESULT_INTER_FLOW/countOfInterFlow +
-                                  RESULT_BASE_FLOW/countOfBaseFlow);
+                                 (sumOfOverlandFlow/countOfOverlandFlow + sumOfInterFlow/countOfInterFlow +
+                                  sumOfBaseFlow/countOfBaseFlow);
                 }
                 
-                loadEngine.BufferBasinQmean[loadCatchment.CatchmentID] = RESULT;
+                loadEngine.BufferBasinQmean[loadCatchment.CatchmentID] = qmean;
             }
         }
 
         public static void Run(this LoadEngine loadEngine)
         {            
-            var percent = 1;
-            double partData = 10;
-            SetState(loadEngine, (int)partData, EventArgs.Empty);
+            var indexOfPart = 1;
+            double progress = 10;
+            SetState(loadEngine, (int)progress, EventArgs.Empty);
 
-            var step = true;            
+            var done = true;            
             foreach (var loadSource in LoadHelper.LoadData.LoadSourceList)
             {
                 // Duplicate names are only reported; both sources are still calculated.
@@ -440,26 +440,26 @@ namespace LANNOLOR.MHydro.Load.Engine
                 // Progress runs from 10 to 90 and is split evenly over load sources, catchments
                 // and one spare slot; e.g. 3 sources and 2 catchments give steps of 80/6, so the
                 // first source reports 23.
-                partData = 10 + 80.0*percent/(LoadHelper.LoadData.LoadSourceList.Count + LoadHelper.LoadData.LoadCatchmentList.Count + 1);
-                SetState(loadEngine, (int)partData, EventArgs.Empty);
+                progress = 10 + 80.0*indexOfPart/(LoadHelper.LoadData.LoadSourceList.Count + LoadHelper.LoadData.LoadCatchmentList.Count + 1);
+                SetState(loadEngine, (int)progress, EventArgs.Empty);
                 SendMessage(loadEngine, string.Format("calculating {0} ...", loadSource.Name), EventArgs.Empty);
                 switch (loadSource.DistrictShapefileType)
                 {
                     case LoadSource.DistrictShapeFileTypeEnum.Point:
-                        step = CalculatePointSource(loadEngine, loadSource);
+                        done = CalculatePointSource(loadEngine, loadSource);
                         break;
 
                     case LoadSource.DistrictShapeFileTypeEnum.Field:
-                        step = CalculateFieldSource(loadEngine, loadSource);
+                        done = CalculateFieldSource(loadEngine, loadSource);
                         break;
 
                     default:
                         SendMessage(loadEngine, "\tinvalid shape type", EventArgs.Empty);
-                        step = false;
+                        done = false;
                         break;
                 }
-                percent++;
-                SendMessage(loadEngine, step ? string.Format("calculating {0} done", loadSource.Name) : string.Format("calculating {0} failed", loadSource.Name), EventArgs.Empty);                
+                indexOfPart++;
+                SendMessage(loadEngine, done ? string.Format("calculating {0} done", loadSource.Name) : string.Format("calculating {0} failed", loadSource.Name), EventArgs.Empty);                
             }
 
             foreach (var loadCatchment in LoadHelper.LoadData.LoadCatchmentList)
@@ -470,12 +470,12 @@ namespace LANNOLOR.MHydro.Load.Engine
                     continue;
                 }
                 var catchmentName = LoadHelper.CatchmentDictionary[loadCatchment.CatchmentID].Name;
-                partData = 10 + 80.0 * percent / (LoadHelper.LoadData.LoadSourceList.Count + LoadHelper.LoadData.LoadCatchmentList.Count + 1);
-                SetState(loadEngine, (int)partData, EventArgs.Empty);
+                progress = 10 + 80.0 * indexOfPart / (LoadHelper.LoadData.LoadSourceList.Count + LoadHelper.LoadData.LoadCatchmentList.Count + 1);
+                SetState(loadEngine, (int)progress, EventArgs.Empty);
                 SendMessage(loadEngine, string.Format("calculating baseflow load of {0} ...", catchmentName), EventArgs.Empty);                
-                step = CalculateBaseFlowLoad(loadEngine, loadCatchment);
-                percent++;
-                SendMessage(loadEngine, step ? string.Format("calculating baseflow load of {0} done", catchmentName) : string.Format("calculating baseflow load of {0} failed", catchmentName), EventArgs.Empty);                
+                done = CalculateBaseFlowLoad(loadEngine, loadCatchment);
+                indexOfPart++;
+                SendMessage(loadEngine, done ? string.Format("calculating baseflow load of {0} done", catchmentName) : string.Format("calculating baseflow load of {0} failed", catchmentName), EventArgs.Empty);                
             }
 
             SetState(loadEngine, 90, EventArgs.Empty);
@@ -484,31 +484,31 @@ namespace LANNOLOR.MHydro.Load.Engine
         private static bool CalculateBaseFlowLoad(this LoadEngine loadEngine, LoadCatchment loadCatchment)
         {
             var RESULT = true;
-            const int countOfTimeStep = 1;
+            const int itemNumber = 1;
             double[] statisticsValue =
             {
                 0
             };
 
-            foreach (var theKey in loadCatchment.BaseFlowConcentration.Keys)
+            foreach (var loadName in loadCatchment.BaseFlowConcentration.Keys)
             {
-                var concentration = loadCatchment.BaseFlowConcentration[theKey];
+                var concentration = loadCatchment.BaseFlowConcentration[loadName];
                 //skip zero values
                 if (Math.Abs(concentration) <= double.Epsilon) continue;
 
-                var commit = loadCatchment.BaseflowFile;
-                if (!File.Exists(commit))
+                var fileName = loadCatchment.BaseflowFile;
+                if (!File.Exists(fileName))
                 {
-                    SendMessage(loadEngine, string.Format("\tfile not found {0}", commit), EventArgs.Empty);
+                    SendMessage(loadEngine, string.Format("\tfile not found {0}", fileName), EventArgs.Empty);
                     RESULT = false;
                     continue;
                 }
 
                 var timeOfOutput = loadEngine.BufferCatchment[loadCatchment.CatchmentID].TS.Time;
-                var timeOfBaseflow = Dfs0Helper.TSTime(commit);
+                var timeOfBaseflow = Dfs0Helper.TSTime(fileName);
                 float[] baseflowDatas =
-                    Dfs0Helper.TSItem(commit, loadCatchment.BaseflowItemNumber).GetData();
-                var outputDatas = loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][theKey].Item(countOfTimeStep).GetData();
+                    Dfs0Helper.TSItem(fileName, loadCatchment.BaseflowItemNumber).GetData();
+                var outputDatas = loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][loadName].Item(itemNumber).GetData();
                 // The statistics take only the baseflow load, not the source loads already in the
                 // series.
                 var baseflowLoads = new float[outputDatas.Length];
@@ -526,7 +526,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                     baseflowLoads[index] = (float)(baseflowDatas[timeOfBaseflow.GetTimeStepNr(timestepTime, out message) - 1]*concentration);
                     outputDatas[index] += baseflowLoads[index];
                 }
-                loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][theKey].Item(countOfTimeStep).SetData(outputDatas);
+                loadEngine.LoadResultBufferBasinTS[loadCatchment.CatchmentID][loadName].Item(itemNumber).SetData(outputDatas);
 
                 if (loadEngine.LoadData.LoadOutput.MapsAndStatistics)
                 {
@@ -547,7 +547,7 @@ namespace LANNOLOR.MHydro.Load.Engine
 
                     // Statistics add up over sources and baseflow, so each catchment total is the
                     // sum of all contributing means.
-                    loadEngine.LoadResultBufferStatistic[loadCatchment.CatchmentID][theKey] += sum;
+                    loadEngine.LoadResultBufferStatistic[loadCatchment.CatchmentID][loadName] += sum;
                 }
             }
             return RESULT;
@@ -628,16 +628,16 @@ namespace LANNOLOR.MHydro.Load.Engine
 
                         for (var index = 0; index < outputDatas.Length; index++)
                         {                            
-                            float f_runoff = 1;
+                            float runoff = 1;
                             if (loadSource.DistributeAccordingToRunoff)
-                                f_runoff = loadEngine.BufferCatchment[catchment.ObjectID].TS.Item(runoffIndexOfCatchment).GetDataForTimeStepNr(index + 1);
+                                runoff = loadEngine.BufferCatchment[catchment.ObjectID].TS.Item(runoffIndexOfCatchment).GetDataForTimeStepNr(index + 1);
 
-                            float f_a = 1;
+                            float alpha = 1;
                             if (wqComponent.UseAlphaSeries && wqComponent.AlphaTimeSeriesObject != null)
                             {
                                 //override the alpha value when using time series.
                                 DateTime date = loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(index + 1);
-                                f_a = GetAlphaValue(wqComponent.AlphaTimeSeriesObject, wqComponent.AlphaSeriesItemNumber, date);
+                                alpha = GetAlphaValue(wqComponent.AlphaTimeSeriesObject, wqComponent.AlphaSeriesItemNumber, date);
                             }
 
                             if (loadEngine.EnableDistanceDecay && Math.Abs(wqComponent.DecayRate) > double.Epsilon)
@@ -651,8 +651,8 @@ namespace LANNOLOR.MHydro.Load.Engine
                                     var totalDistanceNumber = loadEngine.LoadSourceDistances[loadSource.ID].Count;
                                     foreach (var distance in loadEngine.LoadSourceDistances[loadSource.ID].Values)
                                     {
-                                        outputDatas[index] += ((float)datas[0])*f_runoff
-                                                              *f_a
+                                        outputDatas[index] += ((float)datas[0])*runoff
+                                                              *alpha
                                                               *
                                                               (float)
                                                                   Math.Exp(-factor*wqComponent.DecayRate*distance/
@@ -667,16 +667,16 @@ namespace LANNOLOR.MHydro.Load.Engine
                                     // Points are matched to stored distance keys with a 0.1
                                     // tolerance in map units, because shape instances read again
                                     // from the file are not the same keys as those stored.
-                                    var p1 =
+                                    var storedPoint =
                                         keys.ToList().Find(
                                             (p) =>
                                                 Math.Abs(p.X - point.X) < 0.1 &&
                                                 Math.Abs(p.Y - point.Y) < 0.1);
                                     // If no key lies within the tolerance, the key found is null
                                     // and the dictionary lookup throws.
-                                    var decayDistance = loadEngine.LoadSourceDistances[loadSource.ID][p1];
-                                    outputDatas[index] += ((float) datas[0])*f_runoff
-                                                          *f_a
+                                    var decayDistance = loadEngine.LoadSourceDistances[loadSource.ID][storedPoint];
+                                    outputDatas[index] += ((float) datas[0])*runoff
+                                                          *alpha
                                                           *
                                                           (float)
                                                               Math.Exp(-factor*wqComponent.DecayRate*decayDistance/
@@ -685,7 +685,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                             }
                             else
                             {
-                                outputDatas[index] += ((float)datas[0])*f_runoff*f_a;
+                                outputDatas[index] += ((float)datas[0])*runoff*alpha;
                             }
                         }                        
                         loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).SetData(outputDatas);
@@ -696,14 +696,14 @@ namespace LANNOLOR.MHydro.Load.Engine
                         LoadCatchment tmpLoadCatchment = null;
                         if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             tmpLoadCatchment = LoadHelper.LoadData.LoadCatchmentList.Find(c => c.CatchmentID == guid);
-                        int countJudge = 0;
+                        int countOfSpan = 0;
                         int indexOfStep = 0;
                         statisticsValue[0] = 0;
 
                         var outputDatas = loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).GetData();
                         foreach (var data in outputDatas)
                         {
-                            var flt = data - previousDatas[indexOfStep++];
+                            var addedLoad = data - previousDatas[indexOfStep++];
                             if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             {
                                 DateTime timeOfOutput = loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(indexOfStep);
@@ -712,13 +712,13 @@ namespace LANNOLOR.MHydro.Load.Engine
                                 bool ok = tmpLoadCatchment == null || !(tmpLoadCatchment.WQRunoffStart > timeOfOutput) && !(tmpLoadCatchment.WQRunoffEnd < timeOfOutput);                                
                                 if (!ok) continue;
                             }
-                            statisticsValue[0] += flt;
-                            countJudge += 1;                            
+                            statisticsValue[0] += addedLoad;
+                            countOfSpan += 1;                            
                         }
                         // The mean is taken only over steps inside the span; with none or one step
                         // the sum is kept as is.
-                        if (countJudge > 1)
-                            statisticsValue[0] /= countJudge;
+                        if (countOfSpan > 1)
+                            statisticsValue[0] /= countOfSpan;
                         if (wqComponent.UnitSupportsConversion)
                             EUMWrapper.eumConvertItemArrayD((int)LoadHelper.TargetUnitTimeSeries, (int)LoadHelper.TargetUnitStatistics, statisticsValue, statisticsValue.Length, 0);
                         // The category key gets the same amount as the component key, so both are
@@ -740,7 +740,7 @@ namespace LANNOLOR.MHydro.Load.Engine
 
         private static Dictionary<Guid, Dictionary<PointShape, double>> InitDistanceDictionary(this LoadEngine loadEngine, bool createDistanceShapeFile = false)
         {
-            var RESULT = new Dictionary<Guid, Dictionary<PointShape, double>>();
+            var distanceDictionary = new Dictionary<Guid, Dictionary<PointShape, double>>();
 
             foreach (var loadSource in loadEngine.LoadData.LoadSourceList)
             {
@@ -760,9 +760,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                     if (loadEngine.LoadData.LoadDecay.RiverNetworkMode == LoadDecay.RiverNetworkEnum.MikeHydro)
                     {
                         //implied ReturningColumn = AllColumns
-                        foreach (var kv in LoadHelper.BranchDictionary.Values)
+                        foreach (var branch in LoadHelper.BranchDictionary.Values)
                         {
-                            riverNetworkLayer.InternalFeatures.Add(kv.ShortName, kv.Shape.GetFeature());
+                            riverNetworkLayer.InternalFeatures.Add(branch.ShortName, branch.Shape.GetFeature());
                         }
                     }
                     else
@@ -774,7 +774,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         }
                     }
                     riverNetworkLayer.FeatureSource.Open();
-                    var coll_mh_branches = riverNetworkLayer.FeatureSource.GetAllFeatures(ReturningColumnsType.AllColumns);
+                    var branchFeatures = riverNetworkLayer.FeatureSource.GetAllFeatures(ReturningColumnsType.AllColumns);
                     riverNetworkLayer.FeatureSource.Close();
                     
                     //collection of districts
@@ -798,7 +798,7 @@ namespace LANNOLOR.MHydro.Load.Engine
 
                         var multiLine = new MultilineShape();
                         //LINQ
-                        foreach (var branch in coll_mh_branches.Where(bf => bf.Intersects(catchmentFeature)))
+                        foreach (var branch in branchFeatures.Where(bf => bf.Intersects(catchmentFeature)))
                         {
                             multiLine.Lines.Add(branch.GetShape() as LineShape);
                         }
@@ -812,22 +812,22 @@ namespace LANNOLOR.MHydro.Load.Engine
                             var upperLeft = boundingBox.UpperLeftPoint;
                             // The grid cell edge is a tenth of the district width but at least
                             // 1000 m; a 30 km wide district gives 3000 m cells.
-                            var factor = Math.Max((int)(boundingBox.Width / 10.0), 1000); //at least 1000m
+                            var cellSize = Math.Max((int)(boundingBox.Width / 10.0), 1000); //at least 1000m
                             // The box is widened by one cell on each side so that the grid still
                             // covers the district edges.
-                            boundingBox = boundingBox.Buffer(factor, GeographyUnit.Meter, DistanceUnit.Meter).GetBoundingBox(); //expand one factor
-                            var countInRow = boundingBox.Width / factor;
-                            var countOfColumn = boundingBox.Height / factor;
+                            boundingBox = boundingBox.Buffer(cellSize, GeographyUnit.Meter, DistanceUnit.Meter).GetBoundingBox(); //expand one cell
+                            var countInRow = boundingBox.Width / cellSize;
+                            var countInColumn = boundingBox.Height / cellSize;
 
                             var rectangleOfDistrict = new InMemoryFeatureLayer();
                             rectangleOfDistrict.Open();
                             rectangleOfDistrict.FeatureSource.BeginTransaction();
                             // The bounds are inclusive, so the grid gets one extra row and column
                             // beyond the counted width and height.
-                            for (int indexOfRow = 0; indexOfRow <= countOfColumn; indexOfRow++)
+                            for (int indexOfRow = 0; indexOfRow <= countInColumn; indexOfRow++)
                                 for (int indexOfColumn = 0; indexOfColumn <= countInRow; indexOfColumn++)
                                 {
-                                    var rect = new RectangleShape(new PointShape(upperLeft.X + indexOfColumn * factor, upperLeft.Y - indexOfRow * factor), new PointShape(upperLeft.X + (indexOfColumn + 1) * factor, upperLeft.Y - (indexOfRow + 1) * factor));
+                                    var rect = new RectangleShape(new PointShape(upperLeft.X + indexOfColumn * cellSize, upperLeft.Y - indexOfRow * cellSize), new PointShape(upperLeft.X + (indexOfColumn + 1) * cellSize, upperLeft.Y - (indexOfRow + 1) * cellSize));
                                     rectangleOfDistrict.InternalFeatures.Add(rect.GetFeature());
                                 }
                             rectangleOfDistrict.FeatureSource.CommitTransaction();
@@ -873,9 +873,9 @@ namespace LANNOLOR.MHydro.Load.Engine
                         if (loadEngine.LoadData.LoadDecay.RiverNetworkMode == LoadDecay.RiverNetworkEnum.MikeHydro)
                         {
                             //implied ReturningColumn = AllColumns
-                            foreach (var kv in LoadHelper.BranchDictionary.Values)
+                            foreach (var branch in LoadHelper.BranchDictionary.Values)
                             {
-                                riverNetworkLayer.InternalFeatures.Add(kv.ShortName, kv.Shape.GetFeature());
+                                riverNetworkLayer.InternalFeatures.Add(branch.ShortName, branch.Shape.GetFeature());
                             }
                         }
                         else
@@ -886,13 +886,13 @@ namespace LANNOLOR.MHydro.Load.Engine
                                 riverNetworkLayer.InternalFeatures.Add(feature.Id, feature);
                             }
                         }
-                        var pointCollection = new ShapeFileFeatureLayer(loadSource.DistrictShapefile);
-                        pointCollection.RequireIndex = false;
-                        pointCollection.Open();
-                        var featuresOfPointShapefile = pointCollection.QueryTools.GetAllFeatures(ReturningColumnsType.AllColumns);
-                        pointCollection.Close();
+                        var pointLayer = new ShapeFileFeatureLayer(loadSource.DistrictShapefile);
+                        pointLayer.RequireIndex = false;
+                        pointLayer.Open();
+                        var featuresOfPointShapefile = pointLayer.QueryTools.GetAllFeatures(ReturningColumnsType.AllColumns);
+                        pointLayer.Close();
                         riverNetworkLayer.FeatureSource.Open();
-                        var coll_mh_branches = riverNetworkLayer.FeatureSource.GetAllFeatures(ReturningColumnsType.NoColumns);
+                        var branchFeatures = riverNetworkLayer.FeatureSource.GetAllFeatures(ReturningColumnsType.NoColumns);
                         riverNetworkLayer.FeatureSource.Close();
                         //LINQ
                         foreach (var feature in featuresOfPointShapefile.Where(df => df.Intersects(catchmentFeature)))
@@ -904,7 +904,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                             var point = (PointShape)feature.GetShape();
                             
                             //LINQ
-                            foreach (var branchFeature in coll_mh_branches.Where(bf => bf.Intersects(catchmentFeature)))
+                            foreach (var branchFeature in branchFeatures.Where(bf => bf.Intersects(catchmentFeature)))
                             {
                                 // The distance is measured only to the part of each branch inside
                                 // the catchment, not to the whole network.
@@ -929,10 +929,10 @@ namespace LANNOLOR.MHydro.Load.Engine
                     }                    
                 }
 
-                RESULT[loadSource.ID] = distance;
+                distanceDictionary[loadSource.ID] = distance;
             }
 
-            return RESULT;
+            return distanceDictionary;
         }
 
         private static bool CalculateFieldSource(this LoadEngine loadEngine, LoadSource loadSource)
@@ -1029,17 +1029,17 @@ namespace LANNOLOR.MHydro.Load.Engine
                     var previousDatas = (float[])outputDatas.Clone();
                     for (var index = 0; index < outputDatas.Length; index++)
                     {
-                        float f_runoff = 1;
+                        float runoff = 1;
                         if (loadSource.DistributeAccordingToRunoff)
-                            f_runoff =
+                            runoff =
                                 loadEngine.BufferCatchment[catchment.ObjectID].TS.Item(runoffIndexOfCatchment)
                                     .GetDataForTimeStepNr(index + 1);                        
-                        float f_a = 1;
+                        float alpha = 1;
                         if (wqComponent.UseAlphaSeries && wqComponent.AlphaTimeSeriesObject != null)
                         {
                             //override the alpha value when using time series.
                             DateTime date = loadEngine.BufferCatchment[catchment.ObjectID].TS.Time.GetTimeForTimeStepNr(index + 1);
-                            f_a = GetAlphaValue(wqComponent.AlphaTimeSeriesObject, wqComponent.AlphaSeriesItemNumber, date);
+                            alpha = GetAlphaValue(wqComponent.AlphaTimeSeriesObject, wqComponent.AlphaSeriesItemNumber, date);
                         }
                         if (loadEngine.EnableDistanceDecay && Math.Abs(wqComponent.DecayRate) > double.Epsilon)
                         {
@@ -1050,7 +1050,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                                 // over all cells is the load times the mean decay factor; with two
                                 // cells at 0 and 1000 m, rate 1 and factor 1 the result is
                                 // load*(1+e^-1)/2, about 0.68 of the load.
-                                outputDatas[index] += ((float) datas[0])*f_runoff*f_a*
+                                outputDatas[index] += ((float) datas[0])*runoff*alpha*
                                                       (float)
                                                       Math.Exp(-factor*wqComponent.DecayRate*distance/1000.0)/
                                                       totalDistanceNumber;
@@ -1058,7 +1058,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                         }
                         else
                         {
-                            outputDatas[index] += ((float) datas[0])*f_runoff*f_a;
+                            outputDatas[index] += ((float) datas[0])*runoff*alpha;
                         }
                     }
                     loadEngine.LoadResultBufferBasinTS[catchment.ObjectID][wqComponent.Name].Item(1).SetData(outputDatas);
@@ -1074,7 +1074,7 @@ namespace LANNOLOR.MHydro.Load.Engine
 
                         foreach (var data in outputDatas)
                         {
-                            var flt = data - previousDatas[indexOfStep++];
+                            var addedLoad = data - previousDatas[indexOfStep++];
                             if (loadEngine.LoadData.LoadOutput.MapsAndStatisticsOfLimitedSpan)
                             {
                                 DateTime timeOfOutput =
@@ -1085,7 +1085,7 @@ namespace LANNOLOR.MHydro.Load.Engine
                                      tmpLoadCatchment.WQRunoffEnd < timeOfOutput))
                                     continue;
                             }
-                            statisticsValue[0] += flt;
+                            statisticsValue[0] += addedLoad;
                             countOfSpan += 1;
                         }
                         if (countOfSpan > 1)
@@ -1117,8 +1117,8 @@ namespace LANNOLOR.MHydro.Load.Engine
             {
                 // The leap day is moved to Feb 28 of the series start year, which assumes the
                 // alpha series covers a single year of seasonal factors.
-                DateTime RESULT = new DateTime(tsObject.Time.StartTime.Year, dateTime.Month, 28, dateTime.Hour, dateTime.Minute, dateTime.Second);
-                return tsObject.Item(itemIndex).Data.GetValue(RESULT);
+                DateTime dateInStartYear = new DateTime(tsObject.Time.StartTime.Year, dateTime.Month, 28, dateTime.Hour, dateTime.Minute, dateTime.Second);
+                return tsObject.Item(itemIndex).Data.GetValue(dateInStartYear);
             }
             // At the last time of the series the maximum over that single instant is used instead
             // of GetValue.

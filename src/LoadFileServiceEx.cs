@@ -103,24 +103,24 @@ namespace LANNOLOR.MHydro.Load.Engine
           using var writer = new StreamWriter(StatisticsResultFileName, false);
           int numberOfCatchments = 0;
 
-          foreach (var catchmentId in loadEngine.LoadResultBufferStatistic)
+          foreach (var statisticsOfCatchment in loadEngine.LoadResultBufferStatistic)
           {
             // The header comes from the first catchment's keys only, so every catchment must have
             // the same keys in the same order or the columns go out of line.
             if (numberOfCatchments == 0)
             {
               string headers = "Catchment Name;Catchment ShortName;";
-              foreach (var key in catchmentId.Value.Keys)
+              foreach (var key in statisticsOfCatchment.Value.Keys)
               {
                 headers += key + ";";
               }
               writer.WriteLine(headers);
             }
 
-            string resultLine = LoadHelper.CatchmentDictionary[catchmentId.Key].Name + ";" + LoadHelper.CatchmentDictionary[catchmentId.Key].ShortName + ";";
-            foreach (var key in catchmentId.Value.Keys)
+            string resultLine = LoadHelper.CatchmentDictionary[statisticsOfCatchment.Key].Name + ";" + LoadHelper.CatchmentDictionary[statisticsOfCatchment.Key].ShortName + ";";
+            foreach (var key in statisticsOfCatchment.Value.Keys)
             {
-              resultLine += catchmentId.Value[key] + ";";
+              resultLine += statisticsOfCatchment.Value[key] + ";";
             }
             writer.WriteLine(resultLine);
             numberOfCatchments++;
@@ -136,19 +136,19 @@ namespace LANNOLOR.MHydro.Load.Engine
           {
             shapeFile.BeginTransaction();
 
-            foreach (var catchmentId in loadEngine.LoadResultBufferStatistic)
+            foreach (var statisticsOfCatchment in loadEngine.LoadResultBufferStatistic)
             {
               // Only updates a catchment that matches exactly one feature by Shortname; no match or
               // several matches means that catchment is skipped without a message.
-              Collection<Feature> features = shapeFile.GetFeaturesByColumnValue("Shortname", LoadHelper.CatchmentDictionary[catchmentId.Key].ShortName);
+              Collection<Feature> features = shapeFile.GetFeaturesByColumnValue("Shortname", LoadHelper.CatchmentDictionary[statisticsOfCatchment.Key].ShortName);
               if (features.Count == 1)
               {
-                foreach (var key in catchmentId.Value.Keys)
+                foreach (var key in statisticsOfCatchment.Value.Keys)
                 {
                   // dBase field names hold at most 10 characters, so keys are cut to fit, e.g.
                   // "TotalNitrogen" becomes "TotalNitro"; two keys sharing their first 10 characters
                   // write into the same column.
-                  shapeFile.UpdateDbfData(features[0].Id, key.Substring(0, Math.Min(key.Length, 10)), catchmentId.Value[key].ToString());
+                  shapeFile.UpdateDbfData(features[0].Id, key.Substring(0, Math.Min(key.Length, 10)), statisticsOfCatchment.Value[key].ToString());
                 }
               }
             }
